@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace CSSSpriteMaker
+{
+    public partial class App : Application
+    {
+    }
+}
