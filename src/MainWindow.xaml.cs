@@ -108,6 +108,10 @@ namespace CSSSpriteMaker
         }
         private void btnGenerate_Click(object sender, RoutedEventArgs e)
         {
+            if (lbImages.Items.Count == 0)
+            {
+                return;
+            }
             string b64 = "";//base64
             int maxWidth = 0;
             int maxHeight = 0;
@@ -124,8 +128,7 @@ namespace CSSSpriteMaker
             {
                 panel = (StackPanel)lbImages.Items[i];
                 img = (Image)panel.Children[0];
-                // Image.FromFile keeps the file open until the bitmap is disposed, and this bitmap
-                // is not disposed.
+                // Image.FromFile keeps the file open until the bitmap is disposed.
                 bmp = (Bitmap)Bitmap.FromFile(img.Tag.ToString());
                 totalWidth += Convert.ToInt32(bmp.Width);
                 //for CSS
@@ -138,6 +141,7 @@ namespace CSSSpriteMaker
                     maxHeight = Convert.ToInt32(bmp.Height);
                 }
 
+                bmp.Dispose();
                 bmp = null;
                 img = null;
                 panel = null;
@@ -167,8 +171,7 @@ namespace CSSSpriteMaker
             }
 
             // Width is the sum of all image widths and height is the tallest image, doubled when
-            // hover is on. For images 16x16 and 24x32 with hover, the sheet is 40x64. With no
-            // images both sizes are zero and the Bitmap constructor throws.
+            // hover is on. For images 16x16 and 24x32 with hover, the sheet is 40x64.
             using (Bitmap sprite = new Bitmap(totalWidth, totalHeight))
             {
                 using (Graphics graphics = Graphics.FromImage(sprite))
@@ -188,6 +191,7 @@ namespace CSSSpriteMaker
                         // background. The height passed is totalHeight, not maxHeight, so the
                         // rectangle runs past the bitmap's edge and is clipped.
                         graphics.FillRectangle(br, 0, maxHeight, totalWidth, totalHeight);
+                        br.Dispose();
                     }
 
                     int curX = 0;
@@ -201,7 +205,12 @@ namespace CSSSpriteMaker
                         img = (Image)panel.Children[0];
                         TextBox txt = (TextBox)panel.Children[1];
                         string imgPath = img.Tag.ToString();
-                        bmp = (Bitmap)Bitmap.FromFile(imgPath);
+                        // The file's image is copied into a 32-bit bitmap, because SetPixel throws on
+                        // indexed formats such as gif, and the file is released at once.
+                        using (System.Drawing.Image loaded = Bitmap.FromFile(imgPath))
+                        {
+                            bmp = new Bitmap(loaded);
+                        }
                         string className = txt.Text.Trim();
                         txtCSS.Text += "\n\n." + className + " {\n";
                         txtCSS.Text += "    width: " + bmp.Width + "px;\n";
@@ -239,7 +248,7 @@ namespace CSSSpriteMaker
                             }
                         }
 
-                        graphics.DrawImage(bmp, new System.Drawing.Point(curX, 0));
+                        graphics.DrawImage(bmp, curX, 0, bmp.Width, bmp.Height);
 
                         if (chkAddHover.IsChecked == true)
                         {
@@ -274,12 +283,13 @@ namespace CSSSpriteMaker
                             // Hover copies go in a second row starting at y = maxHeight. The hover
                             // CSS rule therefore shifts the background up by maxHeight, whatever
                             // the image's own height.
-                            graphics.DrawImage(bmp, new System.Drawing.Point(curX, maxHeight));
+                            graphics.DrawImage(bmp, curX, maxHeight, bmp.Width, bmp.Height);
                         }
                         // Images are laid out left to right in list order, so each one's x offset
                         // is the sum of the widths before it. With widths 16 and 24, the second
                         // image starts at x=16 and gets background-position -16px 0px.
                         curX += bmp.Width;
+                        bmp.Dispose();
 
                         img = null;
                         panel = null;
@@ -309,8 +319,9 @@ namespace CSSSpriteMaker
                 }
 
                 // The sprite is cloned before the using block disposes it, so Save Image can write
-                // it later; outputBmp is replaced on every Generate and stays null until the first
-                // one.
+                // it later; outputBmp is replaced, and the old one disposed, on every Generate and
+                // stays null until the first one.
+                this.outputBmp?.Dispose();
                 this.outputBmp = (Bitmap)sprite.Clone();
                 btnSaveImage.IsEnabled = true;
                 btnCopyCSS.IsEnabled = true;
@@ -631,6 +642,7 @@ namespace CSSSpriteMaker
                             this.chkImageAsBase64.IsChecked = Convert.ToBoolean(reader.Value);
                         }
                     }
+                    reader.Close();
                 }
             }
         }
