@@ -130,15 +130,15 @@ namespace CSSSpriteMaker
                 img = (Image)panel.Children[0];
                 // Image.FromFile keeps the file open until the bitmap is disposed.
                 bmp = (Bitmap)Bitmap.FromFile(img.Tag.ToString());
-                totalWidth += Convert.ToInt32(bmp.Width);
+                totalWidth += bmp.Width;
                 //for CSS
                 if (bmp.Width > maxWidth)
                 {
-                    maxWidth = Convert.ToInt32(bmp.Width);
+                    maxWidth = bmp.Width;
                 }
                 if (bmp.Height > maxHeight)
                 {
-                    maxHeight = Convert.ToInt32(bmp.Height);
+                    maxHeight = bmp.Height;
                 }
 
                 bmp.Dispose();
