@@ -195,9 +195,9 @@ namespace CSSSpriteMaker
                     }
 
                     int curX = 0;
-                    Color hColor;
+                    Color overlayColor;
                     Color hoverColor;
-                    hColor = GetColorFromHex(txtColorHex.Text.Trim());
+                    overlayColor = GetColorFromHex(txtColorHex.Text.Trim());
                     hoverColor = GetColorFromHex(txtHoverColorHex.Text.Trim());
                     for (i = 0; i < lbImages.Items.Count; i++)
                     {
@@ -240,7 +240,7 @@ namespace CSSSpriteMaker
                                     System.Drawing.Color col = bmp.GetPixel(x, y);
 
                                     //set new pixel
-                                    System.Drawing.Color newCol = System.Drawing.Color.FromArgb(col.A, hColor.R, hColor.G, hColor.B);
+                                    System.Drawing.Color newCol = System.Drawing.Color.FromArgb(col.A, overlayColor.R, overlayColor.G, overlayColor.B);
 
                                     //save new pixel
                                     bmp.SetPixel(x, y, newCol);
@@ -300,16 +300,16 @@ namespace CSSSpriteMaker
                     {
                         sprite.Save(memory, System.Drawing.Imaging.ImageFormat.Png);
                         memory.Position = 0;
-                        BitmapImage bitMapimage = new BitmapImage();
-                        bitMapimage.BeginInit();
+                        BitmapImage bitmapImage = new BitmapImage();
+                        bitmapImage.BeginInit();
                         // CacheOption OnLoad makes the image decode fully at EndInit, so the
                         // stream can be disposed when the using block ends. The stream must be
                         // rewound to 0 first or nothing is read.
-                        bitMapimage.StreamSource = memory;
-                        bitMapimage.CacheOption = BitmapCacheOption.OnLoad;
-                        bitMapimage.EndInit();
+                        bitmapImage.StreamSource = memory;
+                        bitmapImage.CacheOption = BitmapCacheOption.OnLoad;
+                        bitmapImage.EndInit();
 
-                        imgSprite.Source = bitMapimage;
+                        imgSprite.Source = bitmapImage;
                         // ToArray returns the whole buffer whatever the current Position, so
                         // reading it here after the image has consumed the stream still gives the
                         // complete PNG.
@@ -398,8 +398,8 @@ namespace CSSSpriteMaker
         {
             // The cast assumes the list background is always a SolidColorBrush, which holds
             // because only this code assigns it. Alpha is dropped from the hex.
-            SolidColorBrush brush2 = (SolidColorBrush)brush;
-            return "#" + brush2.Color.R.ToString("X2") + brush2.Color.G.ToString("X2") + brush2.Color.B.ToString("X2");
+            SolidColorBrush solidBrush = (SolidColorBrush)brush;
+            return "#" + solidBrush.Color.R.ToString("X2") + solidBrush.Color.G.ToString("X2") + solidBrush.Color.B.ToString("X2");
         }
         private void btnSaveImage_Click(object sender, RoutedEventArgs e)
         {
