@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 using System.IO;
-using System.Linq;
 using System.Text;
 using System.Windows;
 using System.Windows.Controls;
@@ -9,7 +8,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Navigation;
-using System.Windows.Threading;
 using System.Xml;
 using Brush = System.Windows.Media.Brush;
 using Color = System.Windows.Media.Color;
@@ -367,7 +365,7 @@ namespace CSSSpriteMaker
             }
             catch
             {
-                MessageBox.Show("Invalid color value", "Oops!", MessageBoxButton.OK, MessageBoxImage.Hand);
+                MessageBox.Show("Invalid color value", "Oops!", MessageBoxButton.OK, MessageBoxImage.Error);
                 return Colors.Black;
             }
         }
@@ -471,12 +469,12 @@ namespace CSSSpriteMaker
         }
         private void btnCopyCSS_Click(object sender, RoutedEventArgs e)
         {
-            System.Windows.Clipboard.SetText(txtCSS.Text.Trim());
+            Clipboard.SetText(txtCSS.Text.Trim());
             MessageBox.Show("CSS copied to clipboard", "CSS Sprite Maker", MessageBoxButton.OK, MessageBoxImage.Information);
         }
         private void btnCopyHTML_Click(object sender, RoutedEventArgs e)
         {
-            System.Windows.Clipboard.SetText(txtHTML.Text.Trim());
+            Clipboard.SetText(txtHTML.Text.Trim());
             MessageBox.Show("HTML copied to clipboard", "CSS Sprite Maker", MessageBoxButton.OK, MessageBoxImage.Information);
         }
         private void lnkAbout_RequestNavigate(object sender, RequestNavigateEventArgs e)
@@ -502,7 +500,7 @@ namespace CSSSpriteMaker
                 if (dlg.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                 {
                     XmlWriterSettings settings = new XmlWriterSettings();
-                    settings.Encoding = System.Text.Encoding.UTF8;
+                    settings.Encoding = Encoding.UTF8;
                     settings.Indent = true;
                     using (XmlWriter writer = XmlWriter.Create(dlg.FileName, settings))
                     {
@@ -603,7 +601,7 @@ namespace CSSSpriteMaker
                             // holds its content. An empty element would instead land on the end
                             // tag and yield an empty string.
                             reader.Read();
-                            System.Windows.Media.SolidColorBrush brush = new SolidColorBrush(this.GetColorFromHex(reader.Value));
+                            SolidColorBrush brush = new SolidColorBrush(this.GetColorFromHex(reader.Value));
                             this.lbImages.Background = brush;
                             this.svSprite.Background = brush;
                         }
